@@ -1549,10 +1549,6 @@ namespace chemrps
                                         string uniquecompoundname = sdfilerecord.compoundname.Trim() + "_" + (count + 1).ToString();
                                         sdfilerecord.warningmessages.Add("Record " + kt2.ToString() + " Compound ID " + sdfilerecord.compoundname + " Message: Change compound ID to " + uniquecompoundname + " to make ID unique");
                                         sdfilerecord.compoundname = uniquecompoundname;
-                                        if (!IsDuplicateStructureFound)
-                                        {
-                                            result.numberofregisteredrecordswithwarnings++;
-                                        }
                                     }
                                     if (IsDuplicateStructureFound && !IsAllowDuplicatestructureregistration)
                                     {
