@@ -55,7 +55,7 @@ namespace chemrps.Tests
                 result.items.Select(item => item.context + ":" + item.value));
             Assert.Equal("Record 3 Compound ID DEMO-1 Message: Duplicate compound ID found.\nRecord 3 Compound ID DEMO-1 Message: Change compound ID to DEMO-1_3 to make ID unique",
                 result.processedsdfilerecords[2].swarningmessages);
-            Assert.Equal("C3H9N", library.RetrieveStructureinformationforcompoundidlist(new List<string> { "demo-1_2" }, Viewer()).compounditemlist.Single().sumformula);
+            Assert.Equal("C3H9N", library.RetrieveStructureinformationforcompoundidlist(new List<string> { "demo-1_2" }, Userinfo("viewer")).compounditemlist.Single().sumformula);
         }
 
         [Fact]
@@ -82,9 +82,10 @@ namespace chemrps.Tests
             Assert.Equal("Error validating record 3 Compound ID BULK-3 Message: Duplicate structure found", result.registrationerrors.Single());
         }
 
-        internal static chemrpslibrary.userinfo Viewer()
+        // the login that GetDBuser maps the initials to, as a caller hands it on
+        internal static chemrpslibrary.userinfo Userinfo(string userinitials)
         {
-            var dbuser = new chemrpslibrary().GetDBuser("viewer");
+            var dbuser = new chemrpslibrary().GetDBuser(userinitials);
             return new chemrpslibrary.userinfo { dbusername = dbuser.dbusername, dbpassword = dbuser.dbpassword };
         }
     }

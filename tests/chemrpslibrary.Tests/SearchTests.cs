@@ -29,7 +29,7 @@ namespace chemrps.Tests
         // the hits among the compounds of search.sdf, in the order given
         private List<string> Search(string data, chemrpslibrary.userinfo userinfo = null)
         {
-            var result = library.FastExecutequery(data, userinfo ?? RegistrationTests.Viewer());
+            var result = library.FastExecutequery(data, userinfo ?? RegistrationTests.Userinfo("viewer"));
             Assert.False(result.bError, result.errortext);
             return result.compounditems.Select(item => item.name).Where(name => name.StartsWith("Q-")).ToList();
         }
@@ -37,11 +37,11 @@ namespace chemrps.Tests
         [Fact]
         public void GetCompoundStructureinformation_gives_molfile_and_picture()
         {
-            var result = library.GetCompoundStructureinformation("q-1", true, true, RegistrationTests.Viewer());
+            var result = library.GetCompoundStructureinformation("q-1", true, true, RegistrationTests.Userinfo("viewer"));
             Assert.False(result.bError, result.errortext);
             Assert.EndsWith("M  END\n", result.rdkitmolfile);
             Assert.Contains("<svg", result.picture);
-            result = library.GetCompoundStructureinformation("q-9", true, false, RegistrationTests.Viewer());
+            result = library.GetCompoundStructureinformation("q-9", true, false, RegistrationTests.Userinfo("viewer"));
             Assert.True(result.bError);
             Assert.Equal("Can not find parent associated with compound", result.errortext);
         }
@@ -49,7 +49,7 @@ namespace chemrps.Tests
         [Fact]
         public void RetrieveStructureinformationforcompoundidlist_ignores_the_case_of_the_IDs()
         {
-            var result = library.RetrieveStructureinformationforcompoundidlist(new List<string> { "q-1", "Q-5" }, RegistrationTests.Viewer());
+            var result = library.RetrieveStructureinformationforcompoundidlist(new List<string> { "q-1", "Q-5" }, RegistrationTests.Userinfo("viewer"));
             Assert.False(result.bError, result.errortext);
             Assert.Equal(new[] { "q-1:C6H6O:94.113", "Q-5:C6H12:84.162" },
                 result.compounditemlist.Select(item => item.name + ":" + item.sumformula + ":" + item.molweight));
@@ -108,9 +108,7 @@ namespace chemrps.Tests
         public void FastExecutequery_needs_a_previous_search_to_search_within()
         {
             // the loader's login never searches in these tests
-            var loader = library.GetDBuser("loader");
-            var result = library.FastExecutequery(Query(true, Rule("mw_avg", "double", "greater_or_equal", 100)),
-                new chemrpslibrary.userinfo { dbusername = loader.dbusername, dbpassword = loader.dbpassword });
+            var result = library.FastExecutequery(Query(true, Rule("mw_avg", "double", "greater_or_equal", 100)), RegistrationTests.Userinfo("loader"));
             Assert.True(result.bError);
             Assert.Equal("There is no former query that can be used to set the domain of your search", result.errortext);
         }
