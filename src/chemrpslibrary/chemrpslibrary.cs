@@ -337,7 +337,7 @@ namespace chemrps
                     {
                         try
                         {
-                            pgsqlconnection = new NpgsqlConnection(connectionstring + ";User Id = example$viewer; Password =<viewer-db-password>");
+                            pgsqlconnection = new NpgsqlConnection(connectionstring + ";User Id = example$viewer; Password =" + GetAppSetting(config, "DBConnectTestPassword"));
                             pgsqlconnection.Open();
                             result = "Test successful";
                         }
@@ -668,6 +668,7 @@ namespace chemrps
                 int criteriankt = 1;
                 bool IsSimilaritysearch = false;
                 string similaritytype = "1";
+                int similarityitemno = 1;
                 foreach (rule item in querybuilderobject.rules)
                 {
                     string rootname = item.data.ElementAt(0).Value;
@@ -709,10 +710,10 @@ namespace chemrps
                     if (item.type.Equals("molsearch"))
                     {
                         string value = (string)item.value;
-                        string fixedvalue = value.Replace("|", "'");
+                        string fixedvalue = value.Trim('|');
                         if (string.IsNullOrEmpty(item.options))
                         {
-                            query += criteriankt.ToString() + "," + itemid.ToString() + ",'" + dbfieldvalue + "'" + ",'" + item.@operator + "'," + "''," + fixedvalue + ",null" + ",null" + ",null);";
+                            query += criteriankt.ToString() + ",@bcfregnovalue,@dbfieldvalue,@ruleoperator,''" + ",@rulevalue,null,null,null);";
                         }
                         else
                         {
@@ -720,9 +721,14 @@ namespace chemrps
                             var regex = new Regex(@"\|(.*?)\|");
                             _ = regex.Match(value).Value.Trim(new char[] { '|' });
                             similaritytype = item.options;
-                            query += criteriankt.ToString() + "," + itemid.ToString() + ",'" + dbfieldvalue + "'" + ",'" + item.@operator + "'," + "'1'" + "," + fixedvalue + ",null" + ",null" + ",null);";
+                            similarityitemno = criteriankt;
+                            query += criteriankt.ToString() + ",@bcfregnovalue,@dbfieldvalue,@ruleoperator,'1'" + ",@rulevalue,null,null,null);";
                         }
                         pgsqlcommand = new NpgsqlCommand(query, pgsqlconnection);
+                        pgsqlcommand.Parameters.AddWithValue("@bcfregnovalue", itemid);
+                        pgsqlcommand.Parameters.AddWithValue("@dbfieldvalue", dbfieldvalue);
+                        pgsqlcommand.Parameters.AddWithValue("@ruleoperator", item.@operator);
+                        pgsqlcommand.Parameters.AddWithValue("@rulevalue", fixedvalue);
 
                     }
                     else if (item.type.Equals("string"))
@@ -870,9 +876,10 @@ namespace chemrps
                     pgsqlReader.Close();
                     if (IsSimilaritysearch)
                     {
-                        query = "select * from bcf_reg_facade.current_list_by_similarity((select criteria_text from pg_temp.tmp$query_fields_uploaded where item_no = 1)," + similaritytype + ");";
+                        query = "select * from bcf_reg_facade.current_list_by_similarity((select criteria_text from pg_temp.tmp$query_fields_uploaded where item_no = " + similarityitemno + "),@similaritytype);";
                     }
                     pgsqlcommand = new NpgsqlCommand(query, pgsqlconnection);
+                    pgsqlcommand.Parameters.AddWithValue("@similaritytype", int.Parse(similaritytype));
                     pgsqlReader = pgsqlcommand.ExecuteReader();
                     if (pgsqlReader.HasRows)
                     {

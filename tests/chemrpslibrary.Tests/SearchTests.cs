@@ -89,12 +89,18 @@ namespace chemrps.Tests
             Assert.Equal(new[] { "Q-1", "Q-2", "Q-4" }, Search(Query(false, Rule("molecule", "molsearch", "contains", "|c1ccccc1O|"))));
             Assert.Equal(new[] { "Q-2" }, Search(Query(false, Rule("molecule", "molsearch", "contains", "|c1ccccc1O|"),
                 Rule("molecule", "molsearch", "equal", "|Cc1ccccc1O|"))));
+            // a molfile whose title line holds a quote
+            string molfile = "Q-1's structure" + File.ReadAllText("sdfiles/search.sdf").Split("M  END")[0] + "M  END";
+            Assert.Equal(new[] { "Q-1" }, Search(Query(false, Rule("molecule", "molsearch", "equal", "|" + molfile + "|"))));
         }
 
         [Fact]
         public void FastExecutequery_ranks_by_similarity()
         {
             Assert.Equal(new[] { "Q-1", "Q-4", "Q-2", "Q-3", "Q-5" }, Search(Query(false, Rule("molecule", "molsearch", "equal", "|c1ccccc1O|", "1"))));
+            // the similarity rule after another rule
+            Assert.Equal(new[] { "Q-4", "Q-2", "Q-3" }, Search(Query(false, Rule("mw_avg", "double", "greater_or_equal", 100),
+                Rule("molecule", "molsearch", "equal", "|c1ccccc1O|", "1"))));
         }
 
         [Fact]
