@@ -410,7 +410,6 @@ namespace chemrps
         {
             var result = new getdbuserresult();
             NpgsqlConnection? pgsqlconnection = null;
-            _ = string.Empty;
             try
             {
                 getbcfauthenticatordbconnectinforesult bcfauthenticatordbconnectinforesult = GetBCFAuthenticatorDBConnectinfo();
@@ -425,7 +424,7 @@ namespace chemrps
                 string dbusername = "example$" + userinitials;
                 result.dbusername = dbusername;
                 NpgsqlCommand command = new NpgsqlCommand("select db_password from bcf_auth.user_mappings where db_user_name = @dbusername", pgsqlconnection);
-                _ = command.Parameters.AddWithValue("@dbusername", dbusername);
+                command.Parameters.AddWithValue("@dbusername", dbusername);
                 string dbpassword = (string)command.ExecuteScalar();
                 result.dbpassword = dbpassword;
 
@@ -718,8 +717,6 @@ namespace chemrps
                         else
                         {
                             IsSimilaritysearch = true;
-                            var regex = new Regex(@"\|(.*?)\|");
-                            _ = regex.Match(value).Value.Trim(new char[] { '|' });
                             similaritytype = item.options;
                             similarityitemno = criteriankt;
                             query += criteriankt.ToString() + ",@bcfregnovalue,@dbfieldvalue,@ruleoperator,'1'" + ",@rulevalue,null,null,null);";
@@ -918,7 +915,6 @@ namespace chemrps
         {
             var result = new RetrieveStructureinformationforcompoundidlistresult();
             NpgsqlConnection? pgsqlconnection = null;
-            _ = string.Empty;
             try
             {
                 getchemrpsuserdbconnectinforesult chemrpsdbconnectinforesult = GetchemrpsDBConnectinfo();
@@ -1505,7 +1501,6 @@ namespace chemrps
                             NpgsqlConnection? pgsqlconnection = null;
                             NpgsqlCommand? pgsqlcommand = null;
                             NpgsqlDataReader? pgsqlReader = null;
-                            _ = string.Empty;
                             getdbuserresult getloaduserresult = GetDBuser(loaduser);
                             if (getloaduserresult.bError)
                             {
@@ -1901,7 +1896,6 @@ namespace chemrps
                             NpgsqlConnection? pgsqlconnection = null;
                             NpgsqlCommand? pgsqlcommand = null;
                             NpgsqlDataReader? pgsqlReader = null;
-                            _ = string.Empty;
                             getdbuserresult getloaduserresult = GetDBuser(loaduser);
                             if (getloaduserresult.bError)
                             {
@@ -2294,7 +2288,6 @@ namespace chemrps
                             NpgsqlConnection? pgsqlconnection = null;
                             NpgsqlCommand? pgsqlcommand = null;
                             NpgsqlDataReader? pgsqlReader = null;
-                            _ = string.Empty;
                             getdbuserresult getloaduserresult = GetDBuser(loaduser);
                             if (getloaduserresult.bError)
                             {
