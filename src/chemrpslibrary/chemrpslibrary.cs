@@ -979,8 +979,7 @@ namespace chemrps
             var result = new GetSDFileExternalfieldnamesresult();
             StreamReader? sdfilestreamreader = null;
             Regex regSDFilesplitter;
-            bool? isUnix;
-            isUnix = null;
+            bool? isWindows = null;
             try
             {
                 Configuration? config = ConfigurationManager.OpenExeConfiguration(System.Reflection.Assembly.GetExecutingAssembly().Location);
@@ -1014,14 +1013,14 @@ namespace chemrps
 
                         if (firstline.ToString().EndsWith("\r\n"))
                         {
-                            isUnix = true;
+                            isWindows = true;
                         }
                         else
                         {
-                            isUnix = false;
+                            isWindows = false;
                         }
                         sdfilestreamreader.Close();
-                        if (isUnix == null)
+                        if (isWindows == null)
                         {
                             result.bError = true;
                             result.errortext = "Not supported sdfile source operating system";
@@ -1030,7 +1029,7 @@ namespace chemrps
                         {
                             sdfilestreamreader = new StreamReader(fullfilepath);
                             string filecontents = sdfilestreamreader.ReadToEnd().TrimEnd();
-                            if ((bool)isUnix)
+                            if ((bool)isWindows)
                             {
                                 regSDFilesplitter = new Regex(@"\$\$\$\$\s\s", RegexOptions.None);
                             }
@@ -1089,8 +1088,7 @@ namespace chemrps
             var result = new ValidateSDFileresult();
             StreamReader? sdfilestreamreader = null;
             Regex regSDFilesplitter;
-            bool? isUnix;
-            isUnix = null;
+            bool? isWindows = null;
             int numberofsdfilerecordsfound = 0;
             int numberofmolfileerrors = 0;
             int numberofemptymolfileerrors = 0;
@@ -1144,15 +1142,15 @@ namespace chemrps
 
                     if (firstline.ToString().EndsWith("\r\n"))
                     {
-                        isUnix = true;
+                        isWindows = true;
                     }
                     else
                     {
-                        isUnix = false;
+                        isWindows = false;
                     }
 
                     sdfilestreamreader.Close();
-                    if (isUnix == null)
+                    if (isWindows == null)
                     {
                         result.bError = true;
                         result.errortext = "Not supported sdfile source operating system";
@@ -1161,7 +1159,7 @@ namespace chemrps
 
                     sdfilestreamreader = new StreamReader(fullfilepath);
                     string filecontents = sdfilestreamreader.ReadToEnd().TrimEnd();
-                    if ((bool)isUnix)
+                    if ((bool)isWindows)
                     {
                         regSDFilesplitter = new Regex(@"\$\$\$\$\s\s", RegexOptions.None);
                     }
@@ -1329,8 +1327,7 @@ namespace chemrps
             string dbconnectstring = string.Empty;
             StreamReader? sdfilestreamreader = null;
             Regex regSDFilesplitter;
-            bool? isUnix;
-            isUnix = null;
+            bool? isWindows = null;
 
             int numberofsdfilerecordswitherrors = 0;
             int numberofsdfilerecordswithDuplicateProblems = 0;
@@ -1406,14 +1403,14 @@ namespace chemrps
                     }
                     if (firstline.ToString().EndsWith("\r\n"))
                     {
-                        isUnix = true;
+                        isWindows = true;
                     }
                     else
                     {
-                        isUnix = false;
+                        isWindows = false;
                     }
                     sdfilestreamreader.Close();
-                    if (isUnix == null)
+                    if (isWindows == null)
                     {
                         result.bError = true;
                         result.fatalerrortext = "Not supported sdfile source operating system";
@@ -1422,7 +1419,7 @@ namespace chemrps
 
                     sdfilestreamreader = new StreamReader(fullfilepath);
                     string filecontents = sdfilestreamreader.ReadToEnd().TrimEnd();
-                    if ((bool)isUnix)
+                    if ((bool)isWindows)
                     {
                         regSDFilesplitter = new Regex(@"\$\$\$\$\s\s", RegexOptions.None);
                     }
@@ -1724,8 +1721,7 @@ namespace chemrps
             string dbconnectstring = string.Empty;
             StreamReader? sdfilestreamreader = null;
             Regex regSDFilesplitter;
-            bool? isUnix;
-            isUnix = null;
+            bool? isWindows = null;
 
             int numberofsdfilerecordswitherrors = 0;
             int numberofsdfilerecordswithDuplicateProblems = 0;
@@ -1801,14 +1797,14 @@ namespace chemrps
                     }
                     if (firstline.ToString().EndsWith("\r\n"))
                     {
-                        isUnix = true;
+                        isWindows = true;
                     }
                     else
                     {
-                        isUnix = false;
+                        isWindows = false;
                     }
                     sdfilestreamreader.Close();
-                    if (isUnix == null)
+                    if (isWindows == null)
                     {
                         result.bError = true;
                         result.fatalerrortext = "Not supported sdfile source operating system";
@@ -1817,7 +1813,7 @@ namespace chemrps
 
                     sdfilestreamreader = new StreamReader(fullfilepath);
                     string filecontents = sdfilestreamreader.ReadToEnd().TrimEnd();
-                    if ((bool)isUnix)
+                    if ((bool)isWindows)
                     {
                         regSDFilesplitter = new Regex(@"\$\$\$\$\s\s", RegexOptions.None);
                     }
@@ -2133,8 +2129,7 @@ namespace chemrps
             string loaduser = string.Empty;
             StreamReader? sdfilestreamreader = null;
             Regex regSDFilesplitter;
-            bool? isUnix;
-            isUnix = null;
+            bool? isWindows = null;
             int numberofsdfilerecordswithDuplicateProblems = 0;
             int numberofsdfilerecordswitherrors = 0;
             int numberofSDfilerecordsRegistered = 0;
@@ -2200,14 +2195,14 @@ namespace chemrps
                     }
                     if (firstline.ToString().EndsWith("\r\n"))
                     {
-                        isUnix = true;
+                        isWindows = true;
                     }
                     else
                     {
-                        isUnix = false;
+                        isWindows = false;
                     }
                     sdfilestreamreader.Close();
-                    if (isUnix == null)
+                    if (isWindows == null)
                     {
                         result.bError = true;
                         result.fatalerrortext = "Not supported sdfile source operating system";
@@ -2216,7 +2211,7 @@ namespace chemrps
 
                     sdfilestreamreader = new StreamReader(fullfilepath);
                     string filecontents = sdfilestreamreader.ReadToEnd().TrimEnd();
-                    if ((bool)isUnix)
+                    if ((bool)isWindows)
                     {
                         regSDFilesplitter = new Regex(@"\$\$\$\$\s\s", RegexOptions.None);
                     }
