@@ -884,9 +884,9 @@ namespace chemrps
                         dt.Load(pgsqlReader);
                         foreach (DataRow row in dt.Rows)
                         {
-                            var compoundfield = new compounditem();
-                            compoundfield.name = (string)row[0];
-                            result.compounditems.Add(compoundfield);
+                            var compounditem = new compounditem();
+                            compounditem.name = (string)row[0];
+                            result.compounditems.Add(compounditem);
                         }
                     }
                     pgsqlReader.Close();
@@ -1048,9 +1048,9 @@ namespace chemrps
                             else
                             {
                                 result.numberofsdfilerecordsfound = sdfilerecords.Length;
-                                var da = new StringReader(sdfilerecords[0]);
+                                var firstrecordreader = new StringReader(sdfilerecords[0]);
                                 string? line;
-                                while ((line = da.ReadLine()) != null)
+                                while ((line = firstrecordreader.ReadLine()) != null)
                                 {
                                     if (line.StartsWith('>'))
                                     {
@@ -1064,7 +1064,7 @@ namespace chemrps
 
                                     }
                                 }
-                                da.Close();
+                                firstrecordreader.Close();
                                 if (result.externalfieldnames.Count == 0)
                                 {
                                     result.bError = true;
@@ -1235,10 +1235,10 @@ namespace chemrps
                                                     else
                                                     {
                                                         sdfilerecordvalidationresultitem.compoundid = compoundname;
-                                                        var sdfilerecordo = new SDFilerecord();
-                                                        sdfilerecordo.molfile = molfile;
-                                                        sdfilerecordo.compoundname = compoundname;
-                                                        registerablesdfilerecordlist.Add(sdfilerecordo);
+                                                        var registerablesdfilerecord = new SDFilerecord();
+                                                        registerablesdfilerecord.molfile = molfile;
+                                                        registerablesdfilerecord.compoundname = compoundname;
+                                                        registerablesdfilerecordlist.Add(registerablesdfilerecord);
                                                         numberofregisterablesdfilerecords++;
                                                     }
                                                 }
@@ -1454,15 +1454,15 @@ namespace chemrps
                             {
                                 if (!string.IsNullOrEmpty(sdfilerecord))
                                 {
-                                    string[] sdfilerecord2 = Regex.Split(sdfilerecord, @"M\s+\s+END");
-                                    if (sdfilerecord2 != null && sdfilerecord2.Length == 2)
+                                    string[] sdfilerecordparts = Regex.Split(sdfilerecord, @"M\s+\s+END");
+                                    if (sdfilerecordparts != null && sdfilerecordparts.Length == 2)
                                     {
                                         result.messages.Add("Processing sdfile record " + kt.ToString());
-                                        string molfile = sdfilerecord2[0];
+                                        string molfile = sdfilerecordparts[0];
                                         if (!string.IsNullOrEmpty(molfile))
                                         {
                                             molfile += "M  END";
-                                            string properties = sdfilerecord2[1];
+                                            string properties = sdfilerecordparts[1];
                                             var regSDFilepropertyname = new Regex(@">(.*?)<" + compoundnamefieldname + ">((.*\n){2})");
                                             Match mProperty = regSDFilepropertyname.Match(properties);
                                             if (mProperty.Success)
@@ -1472,10 +1472,10 @@ namespace chemrps
                                                 if (!string.IsNullOrEmpty(compoundname))
                                                 {
                                                     result.messages.Add("Compound ID " + compoundname);
-                                                    var sdfilerecordo = new SDFilerecord();
-                                                    sdfilerecordo.molfile = molfile;
-                                                    sdfilerecordo.compoundname = compoundname;
-                                                    registerablesdfilerecordlist.Add(sdfilerecordo);
+                                                    var registerablesdfilerecord = new SDFilerecord();
+                                                    registerablesdfilerecord.molfile = molfile;
+                                                    registerablesdfilerecord.compoundname = compoundname;
+                                                    registerablesdfilerecordlist.Add(registerablesdfilerecord);
                                                     result.messages.Add("Added processable SDFile record to list of registerable compounds");
                                                 }
                                             }
@@ -1848,15 +1848,15 @@ namespace chemrps
                             {
                                 if (!string.IsNullOrEmpty(sdfilerecord))
                                 {
-                                    string[] sdfilerecord2 = Regex.Split(sdfilerecord, @"M\s+\s+END");
-                                    if (sdfilerecord2 != null && sdfilerecord2.Length == 2)
+                                    string[] sdfilerecordparts = Regex.Split(sdfilerecord, @"M\s+\s+END");
+                                    if (sdfilerecordparts != null && sdfilerecordparts.Length == 2)
                                     {
                                         result.messages.Add("Processing sdfile record " + kt.ToString());
-                                        string molfile = sdfilerecord2[0];
+                                        string molfile = sdfilerecordparts[0];
                                         if (!string.IsNullOrEmpty(molfile))
                                         {
                                             molfile += "M  END";
-                                            string properties = sdfilerecord2[1];
+                                            string properties = sdfilerecordparts[1];
                                             var regSDFilepropertyname = new Regex(@">(.*?)<" + compoundnamefieldname + ">((.*\n){2})");
                                             Match mProperty = regSDFilepropertyname.Match(properties);
                                             if (mProperty.Success)
@@ -1866,10 +1866,10 @@ namespace chemrps
                                                 if (!string.IsNullOrEmpty(compoundname))
                                                 {
                                                     result.messages.Add("Compound ID " + compoundname);
-                                                    var sdfilerecordo = new SDFilerecord();
-                                                    sdfilerecordo.molfile = molfile;
-                                                    sdfilerecordo.compoundname = compoundname;
-                                                    registerablesdfilerecordlist.Add(sdfilerecordo);
+                                                    var registerablesdfilerecord = new SDFilerecord();
+                                                    registerablesdfilerecord.molfile = molfile;
+                                                    registerablesdfilerecord.compoundname = compoundname;
+                                                    registerablesdfilerecordlist.Add(registerablesdfilerecord);
                                                     result.messages.Add("Added processable SDFile record to list of registerable compounds");
                                                 }
                                             }
@@ -2237,15 +2237,15 @@ namespace chemrps
                         {
                             if (!string.IsNullOrEmpty(sdfilerecord))
                             {
-                                string[] sdfilerecord2 = Regex.Split(sdfilerecord, @"M\s+\s+END");
-                                if (sdfilerecord2 != null && sdfilerecord2.Length == 2)
+                                string[] sdfilerecordparts = Regex.Split(sdfilerecord, @"M\s+\s+END");
+                                if (sdfilerecordparts != null && sdfilerecordparts.Length == 2)
                                 {
                                     result.messages.Add("Processing sdfile record " + kt.ToString());
-                                    string molfile = sdfilerecord2[0];
+                                    string molfile = sdfilerecordparts[0];
                                     if (!string.IsNullOrEmpty(molfile))
                                     {
                                         molfile += "M  END";
-                                        string properties = sdfilerecord2[1];
+                                        string properties = sdfilerecordparts[1];
                                         var regSDFilepropertyname = new Regex(@">(.*?)<" + compoundnamefieldname + ">((.*\n){2})");
                                         Match mProperty = regSDFilepropertyname.Match(properties);
                                         if (mProperty.Success)
@@ -2255,11 +2255,11 @@ namespace chemrps
                                             if (!string.IsNullOrEmpty(compoundname))
                                             {
                                                 result.messages.Add("Compound ID " + compoundname);
-                                                var sdfilerecordo = new SDFilerecord();
-                                                sdfilerecordo.recordnumber = kt;
-                                                sdfilerecordo.molfile = molfile;
-                                                sdfilerecordo.compoundname = compoundname;
-                                                registerablesdfilerecordlist.Add(sdfilerecordo);
+                                                var registerablesdfilerecord = new SDFilerecord();
+                                                registerablesdfilerecord.recordnumber = kt;
+                                                registerablesdfilerecord.molfile = molfile;
+                                                registerablesdfilerecord.compoundname = compoundname;
+                                                registerablesdfilerecordlist.Add(registerablesdfilerecord);
                                                 result.messages.Add("Added processable SDFile record to list of registerable compounds");
                                             }
                                         }
